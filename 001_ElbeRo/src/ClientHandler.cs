@@ -107,6 +107,7 @@ namespace ElbeRo
             else //no data read, process anyway
             {
                ProcessDataReceived();
+               ContinueProcess = false; // a read of 0 bytes means the client has closed the connection
             }
          }
          catch (System.IO.IOException)
