@@ -761,6 +761,7 @@ namespace ElbeRo
                     // Closing first lets a retry after an error reopen the port with these
                     // settings.
                     if (_serialPort.IsOpen) _serialPort.Close();
+                    _serialPort.PortName = COMPort;
                     _serialPort.Open();
 
                     rx = "";

@@ -38,7 +38,7 @@ namespace SqlServerStub
         {
             string name = "";
             StringBuilder block = new StringBuilder();
-            string sqlFile = Path.Combine(Path.GetDirectoryName(typeof(TdsServer).Assembly.Location), "procedures.sql");
+            string sqlFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "procedures.sql");
             foreach (string line in File.ReadAllLines(sqlFile))
             {
                 if (line.StartsWith("-- PROCEDURE "))
