@@ -50,5 +50,21 @@ namespace ElbeRo.Tests
                 AssertDefaultReply(Servers.Exchange(client.GetStream(), Servers.Request("001122334455", "40", "&GWHW=2&GWRESET=01")));
             }
         }
+
+        [Fact]
+        public void ConnectionIsClosedOnceTheGatewayHasClosedItsSide()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", servers.NoDbPort))
+            {
+                client.ReceiveTimeout = 20000;
+                byte[] request = System.Text.Encoding.ASCII.GetBytes(Servers.Request("001122334455", "30", "&PODABSENTLIST=01 "));
+                client.GetStream().Write(request, 0, request.Length);
+                client.Client.Shutdown(SocketShutdown.Send);
+                while (client.GetStream().ReadByte() > 0)
+                {
+                }
+                Assert.Equal(-1, client.GetStream().ReadByte());
+            }
+        }
     }
 }
