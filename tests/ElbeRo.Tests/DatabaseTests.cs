@@ -38,6 +38,17 @@ namespace ElbeRo.Tests
         }
 
         [Fact]
+        public void PodIntroGatewayStatusAndGatewayIntroAreStoredAsGatewayEvents()
+        {
+            Servers.Send(servers.DbPort, Servers.Request("0A0B0C0D0E03", "20", "&PODEUI=0011223344556688&PODTYPE=1"));
+            Servers.Send(servers.DbPort, Servers.Request("0A0B0C0D0E03", "30", "&PODABSENTLIST=0011223344556699 "));
+            Servers.Send(servers.DbPort, Servers.Request("0A0B0C0D0E03", "40", "&GWHW=2&GWRESET=01"));
+
+            Assert.Equal("20:PODEUI=0011223344556688&PODTYPE=1|30:0011223344556699|40:GWHW=2&GWRESET=01",
+                servers.Query("SELECT group_concat(OPCode || ':' || MessageText, '|') FROM (SELECT * FROM GatewayEvent WHERE GWMac = '0A0B0C0D0E03' ORDER BY Id)"));
+        }
+
+        [Fact]
         public void ReadingAboveTheLimitEndsInAnOutboxMailAndAFlaggedEntry()
         {
             // The seeded point watches unit 0011223344556677 with a limit of 1000; 0x0A1B is 2587.
