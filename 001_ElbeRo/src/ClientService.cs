@@ -3,7 +3,6 @@
  * at the front of the queue, lets it process one read, and puts it back at the end while it is
  * Alive, so that one connection can send many requests and several connections share the workers.
  */
-using System;
 using System.Threading;
 
 namespace ElbeRo
