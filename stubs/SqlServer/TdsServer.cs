@@ -63,12 +63,9 @@ namespace SqlServerStub
 
         public void Start(int port)
         {
-            foreach (IPAddress address in new[] { IPAddress.Loopback, IPAddress.IPv6Loopback })
-            {
-                TcpListener listener = new TcpListener(address, port);
-                listener.Start();
-                new Thread(() => Accept(listener)) { IsBackground = true }.Start();
-            }
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(() => Accept(listener)) { IsBackground = true }.Start();
         }
 
         private void Accept(TcpListener listener)
@@ -99,8 +96,6 @@ namespace SqlServerStub
                             Login(writer);
                         else if (type == 0x03)
                             Rpc(message, writer);
-                        else if (type == 0x06)
-                            Done(writer, 0xFD, 0x20, 0); // attention acknowledged
                         else
                             Error(writer, "TDS message type " + type + " is not served by the stand-in");
                         WriteMessage(stream, reply.ToArray());
@@ -231,12 +226,10 @@ namespace SqlServerStub
                     {
                         length = m[pos + 1];
                         pos += 2;
-                        if (length == 8)
-                            value = BitConverter.ToInt64(m, pos);
-                        else if (length == 4)
+                        if (length == 4)
                             value = BitConverter.ToInt32(m, pos);
                         else if (length == 1)
-                            value = type == 0x68 ? (object)(m[pos] != 0) : (int)m[pos];
+                            value = m[pos] != 0;
                     }
                     else if (type == 0xE7 && BitConverter.ToUInt16(m, pos) != 0xFFFF)
                     {
@@ -308,8 +301,6 @@ namespace SqlServerStub
                     w.Write((ushort)0x0001); // nullable
                     if (types[i] == typeof(bool))
                         w.Write(new byte[] { 0x68, 1 });
-                    else if (types[i] == typeof(double))
-                        w.Write(new byte[] { 0x6D, 8 });
                     else if (types[i] == typeof(long) || types[i] == typeof(int))
                         w.Write(new byte[] { 0x26, 4 });
                     else
@@ -337,11 +328,6 @@ namespace SqlServerStub
                             w.Write((byte)0);
                         else if (types[i] == typeof(bool))
                             w.Write(new byte[] { 1, (byte)(Convert.ToBoolean(row[i]) ? 1 : 0) });
-                        else if (types[i] == typeof(double))
-                        {
-                            w.Write((byte)8);
-                            w.Write(Convert.ToDouble(row[i]));
-                        }
                         else
                         {
                             w.Write((byte)4);
@@ -394,7 +380,7 @@ namespace SqlServerStub
 
         private static void UsVarCharBytes(BinaryWriter w, string s)
         {
-            byte[] bytes = Encoding.Unicode.GetBytes(s.Length > 4000 ? s.Substring(0, 4000) : s);
+            byte[] bytes = Encoding.Unicode.GetBytes(s);
             w.Write((ushort)bytes.Length);
             w.Write(bytes);
         }
