@@ -114,6 +114,11 @@ namespace ElbeRo
          {
             ProcessDataReceived();
          }
+         catch (System.AggregateException) // Mono's SslStream wraps the read timeout, and can't be read after it
+         {
+            ProcessDataReceived();
+            ContinueProcess = false;
+         }
          catch (System.Net.Sockets.SocketException e)
          {
             if (useSSL)
