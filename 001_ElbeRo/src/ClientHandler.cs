@@ -110,9 +110,13 @@ namespace ElbeRo
                ContinueProcess = false; // a read of 0 bytes means the client has closed the connection
             }
          }
-         catch (System.IO.IOException)
+         catch (System.IO.IOException e)
          {
             ProcessDataReceived();
+            // Only the read timeout (TimedOut, or WouldBlock under Mono) keeps the connection; a reset ends it
+            SocketException se = e.InnerException as SocketException;
+            if (se == null || (se.SocketErrorCode != SocketError.TimedOut && se.SocketErrorCode != SocketError.WouldBlock))
+               ContinueProcess = false;
          }
          catch (System.AggregateException) // Mono's SslStream wraps the read timeout, and can't be read after it
          {

@@ -43,7 +43,7 @@ namespace ElbeRo
             //Set default
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\GARLENO\ElbeRo", "VersionType", 1);
 
-            versionType = 2;
+            versionType = 1;
          }
 
          int NoOfThreads;
@@ -83,8 +83,8 @@ namespace ElbeRo
             SqlConnectString =
                 "Data Source=" + datasource + ";" +
                 "Initial Catalog=" + initialCatalog + ";" +
-                "User ID=EnviroPoint_Server;" +
-                "Password=<password>;";
+                "User ID=" + (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\GARLENO\ElbeRo", "SqlUserId", "EnviroPoint_Server") + ";" +
+                "Password=" + (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\GARLENO\ElbeRo", "SqlPassword", "<password>") + ";";
          }
  
          int TcpIpPort;

@@ -1,7 +1,7 @@
 /*
  * Funnels event-log writes through static helpers that write one entry to the given EventLog. When
- * a write throws, the error goes to the console, the log is cleared and the write is tried once
- * more, uncaught.
+ * a write throws, the error goes to the console; a full log is cleared and the write is tried once
+ * more, uncaught. The overload with an event id always tries once more, without the id.
  */
 using System;
 using System.Diagnostics;
@@ -24,8 +24,11 @@ namespace ElbeRo
             catch (Exception e)
             {
                 System.Console.WriteLine(e.Message);
-                ev.Clear();
-                ev.WriteEntry(log, type);
+                if (IsFull(e))
+                {
+                    ev.Clear();
+                    ev.WriteEntry(log, type);
+                }
             }
 		}
 
@@ -38,10 +41,17 @@ namespace ElbeRo
             catch (Exception e)
             {
                 System.Console.WriteLine(e.Message);
-                ev.Clear();
+                if (IsFull(e))
+                    ev.Clear();
                 // The retry uses the overload without an event id.
                 ev.WriteEntry(log, type);
             }
 		}
+
+        // ERROR_LOG_FILE_FULL: only a full log is cleared, to make room for the entry
+        private static bool IsFull(Exception e)
+        {
+            return e is System.ComponentModel.Win32Exception && ((System.ComponentModel.Win32Exception)e).NativeErrorCode == 1502;
+        }
 	}
 }

@@ -201,7 +201,8 @@ namespace ElbeRo
                 Console.WriteLine(thread.ThreadState.ToString());
                 // Stopping the listener makes the blocked AcceptTcpClient throw in StartListening,
                 // whose loops then see RunServer false, exit and stop the client service.
-                listener.Stop();
+                if (listener != null) // null when no listener could be made for LocalComputerIp
+                    listener.Stop();
                 Thread.Sleep(200);
 
                 // thread holds the last thread started, the SMS thread, so this ends it even while
@@ -240,8 +241,9 @@ namespace ElbeRo
             svc.NoOfThreadsToStart = noOfThreads;
 			svc.Start();
 
-            // An empty address binds all local interfaces; otherwise IPAddress.Parse must accept
-            // the string, and a string it cannot parse throws before the accept loop starts.
+            // An empty address binds all local interfaces; otherwise IPAddress.TryParse must accept
+            // the string, and for a string it cannot parse the error is logged, the client service
+            // is stopped and no accept loop starts.
             if (localComputerIp == "")
             {
                 // Assign local IP Address for server
@@ -250,7 +252,14 @@ namespace ElbeRo
             }
             else
             {
-                IPAddress ipAd = IPAddress.Parse(localComputerIp);
+                IPAddress ipAd;
+                if (!IPAddress.TryParse(localComputerIp, out ipAd))
+                {
+                    Console.WriteLine("Listner can't start: no IP address " + localComputerIp);
+                    EvLog.Log("Listner can't start: no IP address " + localComputerIp, System.Diagnostics.EventLogEntryType.Error, eventLog);
+                    svc.Stop();
+                    return;
+                }
                 listener = new TcpListener(ipAd, portNum);
 
             }
@@ -615,7 +624,7 @@ namespace ElbeRo
 									// selects the detailed body built from columns 4, 5, 8, 10 and
 									// 9.
 									entryID=(int)dataset.Tables[0].Rows[i].ItemArray[0];
-									emailAddress =(string)dataset.Tables[0].Rows[i].ItemArray[6];
+									emailAddress =Convert.ToString(dataset.Tables[0].Rows[i].ItemArray[6]);
 
                                     body = "";
                                     subject = "EnviroPoint Alarm";
@@ -650,18 +659,24 @@ namespace ElbeRo
 
 
 
-									// If SendEmail_SP throws, the flag call is skipped and the
-									// rest of this batch waits for the next poll, so bSentOK is
-									// true whenever the flag call is reached.
+									// If SendEmail_SP throws, the entry is flagged with bSentOK
+									// false and the batch goes on with the next row.
 									command = new SqlCommand("SendEmail_SP",conn);
 									command.CommandType=CommandType.StoredProcedure;
                                     command.Parameters.Add(new SqlParameter("@To", emailAddress));
                                     command.Parameters.Add(new SqlParameter("@Subject", subject));
                                     command.Parameters.Add(new SqlParameter("@body1", body));
-                                    command.ExecuteNonQuery();
+                                    try
+                                    {
+                                        command.ExecuteNonQuery();
+                                        bSentOK=true;
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        System.Console.WriteLine("EMAIL: Error with sending E-Mail"+ex.Message);
+                                        bSentOK=false;
+                                    }
 									command.Dispose();
-
-									bSentOK=true;
 
 									command = new SqlCommand("FlagEmailLogAlarm_SP",conn);
 									command.CommandType=CommandType.StoredProcedure;
@@ -672,7 +687,7 @@ namespace ElbeRo
 									command.ExecuteNonQuery();
 									command.Dispose();
 						
-									Console.WriteLine("EMAIL: Send OK - "+emailAddress + "\r\n");
+									Console.WriteLine("EMAIL: Send " + (bSentOK ? "OK" : "failed") + " - "+emailAddress + "\r\n");
 
 								}
 
@@ -874,7 +889,7 @@ namespace ElbeRo
                         for (int i = 0; i < dataset.Tables[0].Rows.Count; i++)
                         {
                             entryID = (int)dataset.Tables[0].Rows[i].ItemArray[0];
-                            number = (string)dataset.Tables[0].Rows[i].ItemArray[6];
+                            number = Convert.ToString(dataset.Tables[0].Rows[i].ItemArray[6]);
                             Console.WriteLine("SMS [{0}] Sending: {1}", DateTime.Now.ToShortTimeString(), entryID);
 
                             // Column 7 chooses the detailed text, and column 2 adds the alarm-off
@@ -1066,8 +1081,7 @@ namespace ElbeRo
                 _serialPort.ReadTimeout = 2000;
                 rx = "";
 
-                // A missing final OK is ignored, so once the text has been written the send is
-                // reported as successful.
+                // A missing final OK, such as an error reply, reports the send as failed.
                 try
                 {
                     while (rx != ("OK" + cr))
@@ -1078,7 +1092,7 @@ namespace ElbeRo
                 }
                 catch
                 {
-                    
+                    return true;
                 }
 
                 bcomsuccess = false;

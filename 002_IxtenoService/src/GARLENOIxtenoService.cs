@@ -78,7 +78,7 @@ namespace IxtenoService
             if (VersionType < 1 || VersionType > 3)
             {
                 Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\GARLENO\\ElbeRo", "VersionType", 1);
-                VersionType = 2;
+                VersionType = 1;
             }
             int NoOfThreads = (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\GARLENO\\ElbeRo", "NoOfThreads", -1);
 
@@ -120,7 +120,8 @@ namespace IxtenoService
 	    if (SqlDataSource != "NoDb")
 	    {
             connectionString = "Data Source=" + SqlDataSource + ";Initial Catalog=" + SqlInitialCatalog + 
-                                    ";User ID=EnviroPoint_Server;Password=<password>;";
+                                    ";User ID=" + (String)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\GARLENO\\ElbeRo", "SqlUserId", "EnviroPoint_Server") +
+                                    ";Password=" + (String)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\GARLENO\\ElbeRo", "SqlPassword", "<password>") + ";";
 	    }
 
             int TcpIpPort = (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\GARLENO\\ElbeRo", "TcpIpPort", -1);

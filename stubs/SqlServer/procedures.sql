@@ -15,7 +15,7 @@ CREATE TABLE IF NOT EXISTS EmailRecipient (Address NVARCHAR PRIMARY KEY, Detaile
 CREATE TABLE IF NOT EXISTS SMSRecipient (Number NVARCHAR PRIMARY KEY, Detailed BIT NOT NULL);
 CREATE TABLE IF NOT EXISTS EmailLog (EntryID INTEGER PRIMARY KEY, AlarmId INT, EmailAddress NVARCHAR, Detailed BIT, Sent BIT NOT NULL DEFAULT 0, SentOK BIT, EmailBodyText NVARCHAR);
 CREATE TABLE IF NOT EXISTS SMSLog (EntryID INTEGER PRIMARY KEY, AlarmId INT, Number NVARCHAR, Detailed BIT, Sent BIT NOT NULL DEFAULT 0, SentOK BIT, Text NVARCHAR);
-CREATE TABLE IF NOT EXISTS Outbox (Id INTEGER PRIMARY KEY, ToAddress NVARCHAR, Subject NVARCHAR, Body NVARCHAR);
+CREATE TABLE IF NOT EXISTS Outbox (Id INTEGER PRIMARY KEY, ToAddress NVARCHAR CHECK (ToAddress LIKE '%_@_%'), Subject NVARCHAR, Body NVARCHAR);
 CREATE TABLE IF NOT EXISTS HeartBeat (Id INTEGER PRIMARY KEY, Time NVARCHAR DEFAULT CURRENT_TIMESTAMP);
 
 INSERT OR IGNORE INTO Gateway VALUES ('001122334455', 60000);
@@ -71,7 +71,8 @@ FROM EmailLog l JOIN Alarm a ON a.AlarmId = l.AlarmId JOIN Point p ON p.PointId 
 WHERE l.Sent = 0 ORDER BY l.EntryID;
 
 -- PROCEDURE SendEmail_SP
--- The mail server is not rebuilt: a sent mail stays in the Outbox table.
+-- The mail server is not rebuilt: a sent mail stays in the Outbox table, which, as a mail server
+-- does, refuses a recipient that is no address.
 INSERT INTO Outbox (ToAddress, Subject, Body) VALUES (@To, @Subject, @body1);
 
 -- PROCEDURE FlagEmailLogAlarm_SP

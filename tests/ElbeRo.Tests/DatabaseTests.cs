@@ -58,6 +58,12 @@ namespace ElbeRo.Tests
             string body = (string)servers.Query("SELECT Body FROM Outbox WHERE ToAddress = 'alarms@example.com' AND Subject = 'EnviroPoint Alarm : Freezer 1'");
             Assert.Contains("Value: 2587\r\n", body);
             Assert.Equal(body, servers.Query("SELECT EmailBodyText FROM EmailLog"));
+
+            // An entry with no address is refused and flagged as not sent, and the entry after it is sent.
+            servers.Query("INSERT INTO EmailLog (AlarmId, EmailAddress, Detailed) VALUES ((SELECT MAX(AlarmId) FROM Alarm), NULL, 0);" +
+                          "INSERT INTO EmailLog (AlarmId, EmailAddress, Detailed) VALUES ((SELECT MAX(AlarmId) FROM Alarm), 'later@example.com', 0)");
+            Assert.True(Servers.WaitFor(() => servers.Query("SELECT Sent FROM EmailLog WHERE EmailAddress = 'later@example.com' AND SentOK = 1") != null));
+            Assert.Equal(false, servers.Query("SELECT SentOK FROM EmailLog WHERE EmailAddress = ''"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net.Sockets;
 using Xunit;
 
@@ -49,6 +50,20 @@ namespace ElbeRo.Tests
                 AssertDefaultReply(Servers.Exchange(client.GetStream(), Servers.Request("001122334455", "30", "&PODABSENTLIST=01 ")));
                 AssertDefaultReply(Servers.Exchange(client.GetStream(), Servers.Request("001122334455", "40", "&GWHW=2&GWRESET=01")));
             }
+        }
+
+        [Fact]
+        public void LocalComputerIpThatIsNoAddressIsLoggedAndTheProcessGoesOn()
+        {
+            Assert.True(Servers.WaitFor(() => servers.Logged("Listner can't start: no IP address localhost")));
+        }
+
+        [Fact]
+        public void ClientCountBeyondTheEventIdRangeIsLoggedAndTheLogIsKept()
+        {
+            EvLog.Log("Client#66000 connected! ", EventLogEntryType.Information, servers.EventLog, 66000);
+            Assert.True(servers.Logged("Client#66000 connected!"));
+            Assert.True(servers.Logged("Waiting for a connection..."));
         }
 
         [Fact]

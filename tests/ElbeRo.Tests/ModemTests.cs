@@ -30,6 +30,11 @@ namespace ElbeRo.Tests
             Assert.Equal(true, Queue("+4500000001"));
             Assert.Contains("+4500000001\tEnviroPoint Alarm - ALARM OFF  - Point: Freezer 1 Alarm: High temperature", File.ReadAllLines(servers.SentSms));
 
+            // An entry with no number is refused after its text and flagged as not sent, and the entry after it is sent.
+            servers.Query("INSERT INTO SMSLog (AlarmId, Number, Detailed) VALUES ((SELECT MAX(AlarmId) FROM Alarm), NULL, 1)");
+            Assert.Equal(true, Queue("+4500000003"));
+            Assert.Equal(false, servers.Query("SELECT SentOK FROM SMSLog WHERE Number = ''"));
+
             servers.Modem.Kill();
             servers.Modem.WaitForExit();
 

@@ -19,8 +19,8 @@ namespace ElbeRo.Tests
     /// <summary>
     /// Starts, once for all tests, TcpCommunicationServers the way the programs do: one without a
     /// database, two in SSL mode (one with the test certificate, one with a name no certificate
-    /// has), and last one whose database is the SQL Server stand-in and whose SMS modem is the
-    /// modem stand-in. The server's flags are static, so the servers share one process run.
+    /// has), one whose LocalComputerIp is a host name, and last one whose database is the SQL
+    /// Server stand-in and whose SMS modem is the modem stand-in. The server's flags are static, so the servers share one process run.
     /// </summary>
     public class Servers : IDisposable
     {
@@ -30,7 +30,7 @@ namespace ElbeRo.Tests
         public readonly int NoDbPort, SslPort, BadCertificatePort, DbPort;
         public readonly string SentSms;
         public readonly Process Modem;
-        private readonly TcpCommunicationServer[] servers = new TcpCommunicationServer[4];
+        private readonly TcpCommunicationServer[] servers = new TcpCommunicationServer[5];
 
         public Servers()
         {
@@ -43,6 +43,7 @@ namespace ElbeRo.Tests
             NoDbPort = Start(0, "", "", "", "True");
             SslPort = Start(1, TestCertificate, "", "", "True");
             BadCertificatePort = Start(2, "NoSuchCertificate", "", "", "True");
+            Start(4, "", "", "", "True", "localhost");
 
             int sqlPort = FreePort();
             new TdsServer(Path.Combine(Folder, "stub.db")).Start(sqlPort);
@@ -55,11 +56,11 @@ namespace ElbeRo.Tests
             DbPort = Start(3, "", "Data Source=localhost," + sqlPort + ";Initial Catalog=EnviroPoint;User ID=EnviroPoint_Server;Password=<password>;", modemLink, "False");
         }
 
-        private int Start(int index, string certName, string sqlConnectString, string smsComPort, string isUSB)
+        private int Start(int index, string certName, string sqlConnectString, string smsComPort, string isUSB, string localComputerIp = "127.0.0.1")
         {
             int port = FreePort();
             servers[index] = new TcpCommunicationServer();
-            servers[index].StartElbeRo(port, certName, sqlConnectString, EventLog, 5, 2, "127.0.0.1", 1, 1000, 1000, smsComPort, 115200, isUSB);
+            servers[index].StartElbeRo(port, certName, sqlConnectString, EventLog, 5, 2, localComputerIp, 1, 1000, 1000, smsComPort, 115200, isUSB);
             return port;
         }
 
