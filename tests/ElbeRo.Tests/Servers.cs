@@ -20,7 +20,8 @@ namespace ElbeRo.Tests
     /// Starts, once for all tests, TcpCommunicationServers the way the programs do: one without a
     /// database, two in SSL mode (one with the test certificate, one with a name no certificate
     /// has), one whose LocalComputerIp is a host name, and last one whose database is the SQL
-    /// Server stand-in and whose SMS modem is the modem stand-in. The server's flags are static, so the servers share one process run.
+    /// Server stand-in and whose SMS modem is the modem stand-in. The server's flags are static,
+    /// so the servers share one process run.
     /// </summary>
     public class Servers : IDisposable
     {
