@@ -50,7 +50,7 @@ namespace ElbeRo
          {
             if (useSSL)
             {
-               X509Certificate ServerCertificate = GetCertficate(certName);
+               X509Certificate ServerCertificate = GetCertificate(certName);
                if (ServerCertificate == null)
                {
                   EvLog.Log("No certificate found: " + certName, EventLogEntryType.Error, eventLog);
@@ -461,7 +461,7 @@ namespace ElbeRo
          }
       }
 
-      private static X509Certificate GetCertficate(string CertName)
+      private static X509Certificate GetCertificate(string CertName)
       {
          // Open the store.
          X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);

@@ -1049,11 +1049,11 @@ namespace ElbeRo
 
             string rx = "";
             string ctrlz = new string((char)26, 1);
-            string insmc = new string((char)34, 1);
+            string quote = new string((char)34, 1);
             string cr = new string((char)13, 1);
 
 
-            bool bcomsuccess;
+            bool bcomfailed;
 
             try
             {
@@ -1067,7 +1067,7 @@ namespace ElbeRo
                 // Leftover input is dropped so that the character search below cannot match
                 // characters from earlier replies.
                 _serialPort.DiscardInBuffer();
-                _serialPort.WriteLine("AT+CMGS=" + insmc + str_smsnumber + insmc + cr);
+                _serialPort.WriteLine("AT+CMGS=" + quote + str_smsnumber + quote + cr);
                 _serialPort.ReadTimeout = 5000;
                 // Characters are read one by one until code 62 arrives; a 5 s gap throws, and the
                 // message counts as failed.
@@ -1095,17 +1095,17 @@ namespace ElbeRo
                     return true;
                 }
 
-                bcomsuccess = false;
+                bcomfailed = false;
 
 
             }
             catch
             {
 
-                bcomsuccess = true;
+                bcomfailed = true;
 
             }
-            return bcomsuccess;
+            return bcomfailed;
         }
 
 	}
