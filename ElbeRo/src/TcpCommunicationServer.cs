@@ -247,8 +247,7 @@ namespace ElbeRo
             if (localComputerIp == "")
             {
                 // Assign local IP Address for server
-                IPAddress ipAd = IPAddress.Any;
-                listener = new TcpListener(ipAd, portNum);
+                listener = new TcpListener(IPAddress.Any, portNum);
             }
             else
             {
@@ -517,14 +516,12 @@ namespace ElbeRo
                 {
                     if (this.sqlConnectString != null && this.sqlConnectString != "")
                     {
-                        SqlConnection conn = null;
-                        conn = new SqlConnection(this.sqlConnectString);
+                        SqlConnection conn = new SqlConnection(this.sqlConnectString);
                         conn.Open();
 
-                        // State is compared by its enum name. The inner loop ends when the
-                        // connection is no longer Open or the stop flag is cleared, and the outer
-                        // loop then opens a new connection.
-                        while ((ContinueHeartBeatThreads) && (conn.State.ToString() == "Open"))
+                        // The inner loop ends when the connection is no longer Open or the stop
+                        // flag is cleared, and the outer loop then opens a new connection.
+                        while ((ContinueHeartBeatThreads) && (conn.State == ConnectionState.Open))
                         {
                             if (LicensedOK == true)
                             {
@@ -552,7 +549,7 @@ namespace ElbeRo
                         }
 
 
-                        if (conn.State.ToString() == "Open")
+                        if (conn.State == ConnectionState.Open)
                             conn.Close();
                     }
                 }
@@ -587,8 +584,7 @@ namespace ElbeRo
 
 					if (this.sqlConnectString!=null && this.sqlConnectString!="")
 					{
-						SqlConnection conn = null;
-						conn = new SqlConnection(this.sqlConnectString);
+						SqlConnection conn = new SqlConnection(this.sqlConnectString);
 						conn.Open();
 
 						// The adapter and dataset are reused for every poll on this connection;
@@ -597,7 +593,7 @@ namespace ElbeRo
 						SqlDataAdapter adapter = new SqlDataAdapter();
 						DataSet dataset = new DataSet();
 
-						while ((ContinueHeartBeatThreads) && (conn.State.ToString()=="Open"))
+						while ((ContinueHeartBeatThreads) && (conn.State==ConnectionState.Open))
 						{
 
                             
@@ -743,10 +739,7 @@ namespace ElbeRo
             bool bstart = true;
 
             string rx = "";
-            // Single characters are built from their codes; cr ends each modem command in this
-            // method.
-            string ctrlz = new string((char)26, 1);
-            string insmc = new string((char)34, 1);
+            // cr is built from its code and ends each modem command in this method.
             string cr = new string((char)13, 1);
 
             string COMPort;
@@ -994,8 +987,6 @@ namespace ElbeRo
         public bool Checkmodem(string str_COMport, SerialPort _serialPort)
         {
             string rx = "";
-            string ctrlz = new string((char)26, 1);
-            string insmc = new string((char)34, 1);
             string cr = new string((char)13, 1);
             bool bcommsuccess;
 
@@ -1016,7 +1007,7 @@ namespace ElbeRo
             {
                 try
                 {
-                    Console.WriteLine("SMS MODEM: ATI failed, opening" + str_COMport.ToString());
+                    Console.WriteLine("SMS MODEM: ATI failed, opening" + str_COMport);
                     // Setting PortName on a port that is already open throws, so when ATI fails on
                     // an open port the method returns false.
                     _serialPort.PortName = str_COMport;
